@@ -9,7 +9,7 @@ namespace Pulse.IO
     using RabbitMQ.Client.Exceptions;
     using RabbitMQ.Client.Events;
     using Neudesic.Data;
-    using System.Collections;
+    using System.Collections.Generic;
     using Neudesic.Diagnostics;
 
     /// <summary>
@@ -107,7 +107,7 @@ namespace Pulse.IO
             {
                 var factory = new ConnectionFactory();
                 var ub = new RabbitMQUrlBuilder(_connectionString);
-                factory.Protocol = Protocols.FromEnvironment();
+                factory.Protocol = Protocols.DefaultProtocol;
                 factory.HostName = ub.Host;
                 // A heartbeat of 10 seconds lets a dead connection be detected and raise
                 // ConnectionShutdown.
@@ -123,10 +123,10 @@ namespace Pulse.IO
                 }
 
                 _connection = factory.CreateConnection();
-                _connection.ConnectionShutdown += new ConnectionShutdownEventHandler(_connection_ConnectionShutdown);
+                _connection.ConnectionShutdown += new EventHandler<ShutdownEventArgs>(_connection_ConnectionShutdown);
                 _channel = _connection.CreateModel();
                 _channel.ExchangeDeclare("pulse", "topic");
-                Hashtable args =  new Hashtable();
+                Dictionary<string, object> args =  new Dictionary<string, object>();
                 // The "x-ha-policy" argument is added only when the URL asks for it; otherwise the
                 // queue is declared with no extra arguments.
                 if ((ub != null) && (ub.XHaPolicy == XHaPolicy.All))
@@ -147,7 +147,7 @@ namespace Pulse.IO
         /// <summary>
         /// A broker-side shutdown goes through the same path as a local Disconnect.
         /// </summary>
-        void _connection_ConnectionShutdown(IConnection connection, ShutdownEventArgs reason)
+        void _connection_ConnectionShutdown(object sender, ShutdownEventArgs reason)
         {
             this.Disconnect();
         }
@@ -251,7 +251,7 @@ namespace Pulse.IO
                 }
                 catch (Exception ex)
                 {
-                    Diag.Utility.Trace(System.Diagnostics.TraceEventType.Verbose, (int)Diag.TraceIds.AmqpQueue, ex, null, null, "Error sending to queue");
+                    Diag.Utility.Trace(System.Diagnostics.TraceEventType.Verbose, (int)Diag.TraceIds.AmqpQueue, ex, null, "Error sending to queue");
                 }
             });
 
