@@ -23,14 +23,19 @@ namespace Pulse.IO.Example
                 return 1;
             }
 
-            var received = new ManualResetEventSlim();
+            // Counts down once for the event back from the broker and once for its delivery to bob.
+            var received = new CountdownEvent(2);
             queue.Subscribe("*", message =>
             {
                 Console.WriteLine("from broker: {0}", message);
-                received.Set();
+                received.Signal();
             });
 
-            var broker = new EventBroker(queue, (connectionId, e) => Console.WriteLine("to {0}: {1}", connectionId, e.Data));
+            var broker = new EventBroker(queue, (connectionId, e) =>
+            {
+                Console.WriteLine("to {0}: {1}", connectionId, e.Data);
+                received.Signal();
+            });
             broker.Connect();
             broker.Subscribe(new EventSubscription { EntityId = "42", ConnectionId = "alice" });
             broker.Subscribe(new EventSubscription { EntityId = "42", ConnectionId = "bob" });

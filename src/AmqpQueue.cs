@@ -74,9 +74,10 @@ namespace Pulse.IO
                     {
                         var message = Encoding.UTF8.GetString(r.Body);
                         Diag.Utility.Trace(System.Diagnostics.TraceEventType.Verbose, (int)Diag.TraceIds.AmqpQueue, null, null, "message recieved from queue: {0}", message);
-                        // Dots in topics are sent as underscores, so they are converted back here;
-                        // "events_42" becomes "events.42" before the local dispatch.
-                        _queue.Publish(r.RoutingKey.Replace("_", "."), message);
+                        // Dots in topics are sent as underscores, and underscores and "%" escaped, so
+                        // they are converted back here; "events_42" becomes "events.42" before the
+                        // local dispatch.
+                        _queue.Publish(r.RoutingKey.Replace("_", ".").Replace("%5F", "_").Replace("%25", "%"), message);
                         Thread.Sleep(0);
                     }
                     else
@@ -98,8 +99,8 @@ namespace Pulse.IO
         }
 
         /// <summary>
-        /// Connects, declares the exchange and queue, and binds them; any failure is rethrown as
-        /// QueueConnectException with the cause attached.
+        /// Connects, declares the exchange and queue, and binds them; any failure closes the
+        /// connection and is rethrown as QueueConnectException with the cause attached.
         /// </summary>
         private void createChannel()
         {
@@ -140,6 +141,10 @@ namespace Pulse.IO
             }
             catch (Exception ex)
             {
+                if (_connection != null)
+                {
+                    _connection.Dispose();
+                }
                 throw new QueueConnectException("Unable to connect to queue", ex);
             }
         }
@@ -156,6 +161,7 @@ namespace Pulse.IO
         public event EventHandler Disconnected;
         
         private bool _connected;
+        private object _connectLock = new object();
         public bool IsConnected
         {
             get { return _connected; }
@@ -197,12 +203,15 @@ namespace Pulse.IO
         /// </summary>
         public void Disconnect()
         {
-            if (!_connected)
+            lock (_connectLock)
             {
-                return;
-            }
+                if (!_connected)
+                {
+                    return;
+                }
 
-            _connected = false;
+                _connected = false;
+            }
             Diag.Utility.Trace(System.Diagnostics.TraceEventType.Verbose, (int)Diag.TraceIds.AmqpQueue, null, null, "Disconnecting queue. Stacktrace: {0}", 
                 new System.Diagnostics.StackTrace().ToString());
 
@@ -246,7 +255,7 @@ namespace Pulse.IO
 
                     lock (_channel)
                     {
-                        _channel.BasicPublish("pulse", to.Replace(".", "_"), props, Encoding.UTF8.GetBytes(message));
+                        _channel.BasicPublish("pulse", to.Replace("%", "%25").Replace("_", "%5F").Replace(".", "_"), props, Encoding.UTF8.GetBytes(message));
                     }
                 }
                 catch (Exception ex)

@@ -28,18 +28,20 @@ namespace Pulse.IO
         #region Methods
 
         /// <summary>
-        /// Publish sends on "events.&lt;entityId&gt;" while this listens on "events". A MemoryQueue
-        /// delivers only exact matches or "*", so with it only the direct call in Publish delivers
-        /// locally.
+        /// Publish sends on "events.&lt;entityId&gt;", and a queue matches only exact topics or "*",
+        /// so this listens on "*". While connected, local subscribers get events from the backing
+        /// queue alone, as it hands this broker's own events back too.
         /// </summary>
         public void Connect()
         {
-            this._backingQueue.Subscribe("events", this.onMessagePublished);
+            this._backingQueue.Subscribe("*", this.onMessagePublished);
+            this._connected = true;
         }
 
         public void Disconnect()
         {
-            this._backingQueue.Unsubscribe("events", this.onMessagePublished);
+            this._backingQueue.Unsubscribe("*", this.onMessagePublished);
+            this._connected = false;
         }
 
         /// <summary>
@@ -104,8 +106,11 @@ namespace Pulse.IO
         public void Publish(Event e)
         {
             this._backingQueue.Publish(this.getTopic(e), JsonConvert.SerializeObject(e));
-            // Delivers directly to local subscribers.
-            this.onEventPublished(e); //will not be triggered by memory queue
+            // Delivers directly to local subscribers unless the backing queue does.
+            if (!this._connected)
+            {
+                this.onEventPublished(e);
+            }
         }
 
         private string getTopic(Event e)
@@ -145,6 +150,7 @@ namespace Pulse.IO
 
         private Action<string, Event> _publisher;
         private IQueue _backingQueue;
+        private volatile bool _connected;
         private object _subscriptionLock = new object();
         private Dictionary<string, List<EventSubscription>> _entitySubscriptions = new Dictionary<string, List<EventSubscription>>();
         private Dictionary<string, List<EventSubscription>> _connectionSubscriptions = new Dictionary<string, List<EventSubscription>>();

@@ -42,17 +42,26 @@ namespace Pulse.IO.Tests
         }
 
         [Fact]
-        public void ConnectDeliversEventsFromTheBackingQueueUntilDisconnect()
+        public void ConnectDeliversEventsFromTheBackingQueueOnceUntilDisconnect()
         {
-            var json = "{\"connectionId\":\"alice\",\"entityId\":\"42\",\"data\":\"remote\"}";
+            // As another process's broker publishes it.
+            var json = "{\"connectionId\":\"dave\",\"entityId\":\"42\",\"data\":\"remote\"}";
             _broker.Connect();
-            Assert.True(_queue.Publish("events", json).Wait(TimeSpan.FromSeconds(5)));
+            Assert.True(_queue.Publish("events.42", json).Wait(TimeSpan.FromSeconds(5)));
             _delivered.Sort();
-            Assert.Equal(new[] { "bob remote", "carol remote" }, _delivered);
+            Assert.Equal(new[] { "alice remote", "bob remote", "carol remote" }, _delivered);
+
+            // The backing queue hands the broker's own event back, and it is delivered only once.
+            _delivered.Clear();
+            _broker.Publish(new Event { EntityId = "42", ConnectionId = "alice", Data = "local" });
+            Assert.True(SpinWait.SpinUntil(() => { lock (_delivered) { return _delivered.Count >= 2; } }, TimeSpan.FromSeconds(5)));
+            Assert.False(SpinWait.SpinUntil(() => { lock (_delivered) { return _delivered.Count > 2; } }, TimeSpan.FromMilliseconds(500)));
+            _delivered.Sort();
+            Assert.Equal(new[] { "bob local", "carol local" }, _delivered);
 
             _delivered.Clear();
             _broker.Disconnect();
-            Assert.True(_queue.Publish("events", json).Wait(TimeSpan.FromSeconds(5)));
+            Assert.True(_queue.Publish("events.42", json).Wait(TimeSpan.FromSeconds(5)));
             Assert.Empty(_delivered);
         }
     }
