@@ -45,14 +45,13 @@ namespace Pulse.IO
         {
             var t = new Task(() =>
             {
-                var tasks = new List<Task>();
                 lock (_handlers)
                 {
                     foreach (var h in _handlers)
                     {
                         if (to == h.Filter || h.Filter == "*")
                         {
-                            tasks.Add(Task.Factory.StartNew(delegate(object e) { ((Action<string>)e)(message); }, h.Handler, TaskCreationOptions.AttachedToParent));
+                            Task.Factory.StartNew(delegate(object e) { ((Action<string>)e)(message); }, h.Handler, TaskCreationOptions.AttachedToParent);
                         }
                     }
                 }
